@@ -22,9 +22,9 @@ namespace Tests
             return oSession;
         }
 
-        internal static Session Request(string sHeaders, string sBody = "")
+        internal static Session Request(string sHeaders, string sBody = "", bool bUnlocked = false)
         {
-            return Session("GET /page?q=1 HTTP/1.1\r\nHost: www.example.com\r\n" + sHeaders + "\r\n" + sBody, "HTTP/1.1 200 OK\r\n\r\n");
+            return Session("GET /page?q=1 HTTP/1.1\r\nHost: www.example.com\r\n" + sHeaders + "\r\n" + sBody, "HTTP/1.1 200 OK\r\n\r\n", bUnlocked);
         }
 
         internal static Session Response(string sHeaders, string sBody = "", string sStatus = "200 OK")
