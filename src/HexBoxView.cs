@@ -111,7 +111,7 @@ namespace Standard
             // sbpInsertMode
             //
             this.sbpInsertMode.Name = "sbpInsertMode";
-            this.sbpInsertMode.Text = "Readonly";
+            this.sbpInsertMode.Text = "Overwrite";
             //
             // HexBoxView
             //
