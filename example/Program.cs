@@ -84,8 +84,8 @@ namespace Example
             }
             if (oSession != null && oInspectors.Count > 0)
             {
-                int iBest = oInspectors.Max(o => o.ScoreForSession(oSession));
-                oTabs.SelectedIndex = oInspectors.FindIndex(o => o.ScoreForSession(oSession) == iBest);
+                List<int> oScores = oInspectors.Select(o => o.ScoreForSession(oSession)).ToList();
+                oTabs.SelectedIndex = oScores.IndexOf(oScores.Max());
             }
             return oInspectors;
         }
