@@ -108,6 +108,8 @@ namespace Tests
             string s = Caching("Content-Type: text/html\r\n", "200 OK", "<html><meta http-equiv=\"Expires\" content=\"0\">\n<meta http-equiv=\"Pragma\" content=\"no-store\"></html>");
             Assert.StartsWith("This response is HTML and contained a META HTTP-EQUIV Expires element: 0", s);
             Assert.Contains("contained an unsupported META HTTP-EQUIV Pragma directive: no-store", s);
+            // A body that claims gzip but is not is read as it came.
+            Assert.StartsWith("This response is HTML and contained a META HTTP-EQUIV Expires element: 0", Caching("Content-Type: text/html\r\nContent-Encoding: gzip\r\n", "200 OK", "<html><meta http-equiv=\"Expires\" content=\"0\"></html>"));
         }
     }
 }

@@ -75,6 +75,11 @@ namespace Tests
             oTab.Clear();
             oTab.AssignMessage(new WebSocketMessage(Gzip("{\"ws\":true}")));
             Assert.Equal("JSON\n ws=true\n", Tree(JSONTree(oPage)));
+            // {"zlib":1} deflated in its zlib form.
+            oTab.AssignMessage(new WebSocketMessage(new byte[] { 0x78, 0x9C, 0xAB, 0x56, 0xAA, 0xCA, 0xC9, 0x4C, 0x52, 0xB2, 0x32, 0xAC, 0x05, 0x00, 0x13, 0x43, 0x03, 0x59 }));
+            Assert.Equal("JSON\n zlib=1\n", Tree(JSONTree(oPage)));
+            oTab.AssignMessage(new WebSocketMessage(Encoding.UTF8.GetBytes("{\"plain\":1}")));
+            Assert.Equal("JSON\n plain=1\n", Tree(JSONTree(oPage)));
         }
 
         [Fact]

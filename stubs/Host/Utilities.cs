@@ -143,13 +143,15 @@ namespace Fiddler
         }
 
         /// <summary>
-        /// Tries each of gzip and deflate that the string names and keeps the first result that
-        /// decodes; throws InvalidDataException when none does. bFirstOnly is not used.
+        /// Tries each of gzip and deflate that the string names, each only on bytes that carry its
+        /// header (gzip's 1F 8B, deflate's zlib header), and keeps the first result that decodes;
+        /// throws InvalidDataException when none does. bFirstOnly is not used.
         /// </summary>
         public static void DecodeBytes(ref byte[] arrBody, string sEncodings, bool bFirstOnly)
         {
             foreach (string sCoding in new[] { "gzip", "deflate" }.Where(s => sEncodings.OICContains(s)))
             {
+                if (!(sCoding == "gzip" ? arrBody.Length > 1 && arrBody[0] == 0x1F && arrBody[1] == 0x8B : HasZlibHeader(arrBody))) continue;
                 try
                 {
                     arrBody = Decompress(arrBody, sCoding);
@@ -172,7 +174,7 @@ namespace Fiddler
             else if (sCoding.OICEquals("deflate"))
             {
                 // Deflate in HTTP is usually zlib-wrapped: a two-byte header before the raw data.
-                int iStart = (arrBody.Length > 1 && (arrBody[0] & 0x0F) == 8 && ((arrBody[0] << 8) | arrBody[1]) % 31 == 0) ? 2 : 0;
+                int iStart = HasZlibHeader(arrBody) ? 2 : 0;
                 oStream = new DeflateStream(new MemoryStream(arrBody, iStart, arrBody.Length - iStart), CompressionMode.Decompress);
             }
             else
@@ -182,9 +184,22 @@ namespace Fiddler
             using (oStream)
             {
                 MemoryStream oOut = new MemoryStream();
-                oStream.CopyTo(oOut);
+                try
+                {
+                    oStream.CopyTo(oOut);
+                }
+                catch (IOException eX)
+                {
+                    // Mono reports corrupt data as IOException, .NET as InvalidDataException.
+                    throw new InvalidDataException(eX.Message, eX);
+                }
                 return oOut.ToArray();
             }
+        }
+
+        private static bool HasZlibHeader(byte[] arrBody)
+        {
+            return arrBody.Length > 1 && (arrBody[0] & 0x0F) == 8 && ((arrBody[0] << 8) | arrBody[1]) % 31 == 0;
         }
 
         private static byte[] Dechunk(byte[] arrBody)
