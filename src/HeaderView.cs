@@ -114,7 +114,7 @@ namespace Standard
             this.txtHeadline.Name = "txtHeadline";
             this.txtHeadline.ReadOnly = true;
             this.txtHeadline.TabIndex = 1;
-            this.txtHeadline.TextChanged += new System.EventHandler(this.txtHeadline_TextChanged);
+            this.txtHeadline.Validating += new System.ComponentModel.CancelEventHandler(this.txtHeadline_Validating);
             //
             // tvHeaders
             //
@@ -164,11 +164,11 @@ namespace Standard
         }
 
         /// <summary>
-        /// A start line that parses and differs from the stored one replaces method, path and
-        /// version (request) or version and status (response). Text that does not parse yet is
-        /// left alone while it is typed.
+        /// Once the box is validated (focus leaves it, or its window closes), a start line that
+        /// parses and differs from the stored one replaces method, path and version (request) or
+        /// version and status (response). A line that does not parse changes nothing.
         /// </summary>
-        private void txtHeadline_TextChanged(object sender, EventArgs e)
+        private void txtHeadline_Validating(object sender, System.ComponentModel.CancelEventArgs e)
         {
             if (txtHeadline.ReadOnly || m_headers == null) return;
             try

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -32,6 +33,15 @@ namespace Tests
             return e;
         }
 
+        /// <summary>
+        /// Types the start line key by key, then validates the box as focus leaving it would.
+        /// </summary>
+        private static void EditHeadline(HeaderView oView, string sLine)
+        {
+            for (int i = 1; i <= sLine.Length; i++) oView.txtHeadline.Text = sLine.Substring(0, i);
+            typeof(Control).GetMethod("OnValidating", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(oView.txtHeadline, new object[] { new CancelEventArgs() });
+        }
+
         [Fact]
         public void RequestTabGroupsHeadersAndCookies()
         {
@@ -64,7 +74,7 @@ namespace Tests
             Assert.Equal("Cookies[Cookie: a=1]", Tree(oView).Split('|')[1]);
 
             Assert.False(EditLabel(oView, oView.tvHeaders.Nodes[0].Nodes[0], "Accept: text/html").CancelEdit);
-            oView.txtHeadline.Text = "POST /new HTTP/1.0";
+            EditHeadline(oView, "POST /new HTTP/1.0");
             Assert.True(oTab.bDirty);
             HTTPRequestHeaders oHeaders = oTab.headers;
             Assert.Equal("POST /new HTTP/1.0\r\nHost: www.example.com\r\nAccept: text/html\r\nCookie: a=1\r\n\r\n", CONFIG.oHeaderEncoding.GetString(oHeaders.ToByteArray(true, true, true)));
@@ -73,19 +83,21 @@ namespace Tests
             oView = View(Host.Show(oResponseTab, Host.Response("Server: s\r\n", "", "200 OK")));
             oResponseTab.bReadOnly = false;
             Assert.False(oResponseTab.bDirty);
-            oView.txtHeadline.Text = "HTTP/1.0 404 Not Found";
+            EditHeadline(oView, "HTTP/1.0 404 Not Found");
             Assert.True(oResponseTab.bDirty);
             Assert.Equal(404, oResponseTab.headers.HTTPResponseCode);
         }
 
         [Fact]
-        public void LabelWithoutColonIsRefused()
+        public void LabelWithoutColonAndStartLineThatDoesNotParseAreRefused()
         {
             RequestHeaderView oTab = new RequestHeaderView();
             HeaderView oView = View(Host.Show(oTab, Host.Request("Accept: */*\r\n", "", true)));
             Assert.True(EditLabel(oView, oView.tvHeaders.Nodes[0].Nodes[0], "Accept text/html").CancelEdit);
+            EditHeadline(oView, "GET /a b c");
             Assert.False(oTab.bDirty);
             Assert.Equal("*/*", oTab.headers["Accept"]);
+            Assert.Equal("GET /page?q=1 HTTP/1.1", oTab.headers.HTTPMethod + " " + oTab.headers.RequestPath + " " + oTab.headers.HTTPVersion);
         }
     }
 }
