@@ -35,21 +35,17 @@ namespace Example
             if (iWS >= 0)
             {
                 WebSocketMessage oMessage = new WebSocketMessage(File.ReadAllBytes(args[iWS + 1]));
-                foreach (IWSMInspector oTab in AddRow(oRows, typeof(IWSMInspector), null)) oTab.AssignMessage(oMessage);
+                foreach (Inspector2 oTab in AddRow(oRows, typeof(IWSMInspector), null))
+                {
+                    // A finished message is shown read-only.
+                    ((IBaseInspector2)oTab).bReadOnly = true;
+                    ((IWSMInspector)oTab).AssignMessage(oMessage);
+                }
             }
 
             Application.Run(oForm);
 
-            foreach (IRequestInspector2 oTab in oRequestTabs.Cast<IRequestInspector2>().Where(t => t.bDirty))
-            {
-                oSession.oRequest.headers = oTab.headers ?? oSession.oRequest.headers;
-                oSession.requestBodyBytes = oTab.body ?? oSession.requestBodyBytes;
-            }
-            foreach (IResponseInspector2 oTab in oResponseTabs.Cast<IResponseInspector2>().Where(t => t.bDirty))
-            {
-                oSession.oResponse.headers = oTab.headers ?? oSession.oResponse.headers;
-                oSession.responseBodyBytes = oTab.body ?? oSession.responseBodyBytes;
-            }
+            foreach (Inspector2 oTab in oRequestTabs.Concat(oResponseTabs)) TakeEdits(oTab, oSession);
             using (Stream oOut = Console.OpenStandardOutput())
             {
                 foreach (byte[] arrPart in new[] { oSession.oRequest.headers.ToByteArray(true, true, true), oSession.requestBodyBytes, CONFIG.oHeaderEncoding.GetBytes("\r\n\r\n"), oSession.oResponse.headers.ToByteArray(true, true), oSession.responseBodyBytes })
@@ -61,9 +57,28 @@ namespace Example
         }
 
         /// <summary>
+        /// When the inspector is dirty, its non-null headers and body replace its side of the
+        /// session.
+        /// </summary>
+        private static void TakeEdits(Inspector2 oInspector, Session oSession)
+        {
+            if (oInspector is IRequestInspector2 oRequest && oRequest.bDirty)
+            {
+                oSession.oRequest.headers = oRequest.headers ?? oSession.oRequest.headers;
+                oSession.requestBodyBytes = oRequest.body ?? oSession.requestBodyBytes;
+            }
+            else if (oInspector is IResponseInspector2 oResponse && oResponse.bDirty)
+            {
+                oSession.oResponse.headers = oResponse.headers ?? oSession.oResponse.headers;
+                oSession.responseBodyBytes = oResponse.body ?? oSession.responseBodyBytes;
+            }
+        }
+
+        /// <summary>
         /// One tab for each public inspector of the Standard assembly that implements the side,
         /// in GetOrder() order, fed the session when there is one; the tab that scores highest
-        /// for the session is selected.
+        /// for the session is selected. The tab being left hands its edits to the session, and
+        /// the tab opened is fed the session again.
         /// </summary>
         private static List<Inspector2> AddRow(TableLayoutPanel oRows, Type tSide, Session oSession)
         {
@@ -86,6 +101,8 @@ namespace Example
             {
                 List<int> oScores = oInspectors.Select(o => o.ScoreForSession(oSession)).ToList();
                 oTabs.SelectedIndex = oScores.IndexOf(oScores.Max());
+                oTabs.Deselecting += (s, e) => TakeEdits(oInspectors[e.TabPageIndex], oSession);
+                oTabs.Selected += (s, e) => oInspectors[e.TabPageIndex].AssignSession(oSession);
             }
             return oInspectors;
         }
