@@ -243,7 +243,9 @@ namespace Standard
 
                         // replace old ByteProvider with new one (StaticByteProvider doesn't support changing)
                         freeOldByteProvider();
-                        this.myControl.hexViewer.ByteProvider = new DynamicByteProvider(currentBytes);
+                        var dbp = new DynamicByteProvider(currentBytes);
+                        this.myControl.hexViewer.ByteProvider = dbp;
+                        dbp.Changed += dynamicByteProvider_Changed;
                     }
                 }
             }

@@ -32,7 +32,8 @@ namespace Standard
         public void AssignMessage(WebSocketMessage oWSM)
         {
             // Goes through the body setter, which creates the control if needed and redisplays.
-            // The stored headers are left as they are.
+            // A message has no headers, so those of an earlier response are dropped first.
+            m_Headers = null;
             this.body = oWSM.PayloadAsBytes();
         }
 
@@ -251,7 +252,9 @@ namespace Standard
 
                         // replace old ByteProvider with new one (StaticByteProvider doesn't support changing)
                         freeOldByteProvider();
-                        this.myControl.hexViewer.ByteProvider = new DynamicByteProvider(currentBytes);
+                        var dbp = new DynamicByteProvider(currentBytes);
+                        this.myControl.hexViewer.ByteProvider = dbp;
+                        dbp.Changed += dynamicByteProvider_Changed;
                     }
                 }
             }

@@ -89,11 +89,11 @@ namespace Standard
                         }
                         catch { }
                     }
-                    else if (value.Length >= 32000)
+                    else if (value.Length >= 32000 && (oHeaders.Exists("Transfer-Encoding") || oHeaders.Exists("Content-Encoding")))
                     {
-                        // Reached only when headers exist, the body is 32000 bytes or more, and
-                        // the decode branch was skipped. For example, a 40000-byte body with no
-                        // Transfer-Encoding or Content-Encoding header is not shown.
+                        // Reached only when a body of 32000 bytes or more carries an encoding
+                        // header but no JSON, BSON or script type, so it was not decoded. A
+                        // 40000-byte body with no encoding header is still shown.
                         Clear();
                         return;
                     }
@@ -172,8 +172,9 @@ namespace Standard
 
         public void AssignMessage(WebSocketMessage oWSM)
         {
-            // WebSocket payloads reuse the body setter. They reach the header-less branch only
-            // when no headers are stored.
+            // WebSocket payloads reuse the body setter. Headers of an earlier response are dropped
+            // first, so they reach the header-less branch.
+            oHeaders = null;
             body = oWSM.PayloadAsBytes();
         }
 
@@ -230,7 +231,7 @@ namespace Standard
                         catch { }
                         
                     }
-                    else if (value.Length >= 32000)
+                    else if (value.Length >= 32000 && (oHeaders.Exists("Transfer-Encoding") || oHeaders.Exists("Content-Encoding")))
                     {
                         Clear();
                         return;

@@ -111,19 +111,19 @@ namespace Standard
                     if (String.Equals(oHeader.Name, "Cookie", StringComparison.InvariantCultureIgnoreCase))
                     {
                         string sData = oHeader.Value.ToString();
-                        builder.AppendFormat("Request sent {0:N0} bytes of Cookie data:\n\n{1}\n", sData.Length.ToString(), FormatCookie(sData));
+                        builder.AppendFormat("Request sent {0:N0} bytes of Cookie data:\n\n{1}\n", sData.Length, FormatCookie(sData));
                     }
                     else if (String.Equals(oHeader.Name, "Origin-Cookie", StringComparison.InvariantCultureIgnoreCase))
                     {
                         string sData = oHeader.Value.ToString();
                         // Origin-Cookie and Cookie2 values are shown raw and are not split by
                         // FormatCookie.
-                        builder.AppendFormat("Request sent {0:N0} bytes of Origin-Cookie data:\n\n{1}\n", sData.Length.ToString(), sData);
+                        builder.AppendFormat("Request sent {0:N0} bytes of Origin-Cookie data:\n\n{1}\n", sData.Length, sData);
                     }
                     else if (String.Equals(oHeader.Name, "Cookie2", StringComparison.InvariantCultureIgnoreCase))
                     {
                         string sData = oHeader.Value.ToString();
-                        builder.AppendFormat("Request sent {0:N0} bytes of Cookie2 data:\n\n{1}\n", sData.Length.ToString(), sData);
+                        builder.AppendFormat("Request sent {0:N0} bytes of Cookie2 data:\n\n{1}\n", sData.Length, sData);
                     }
                 }
 

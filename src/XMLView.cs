@@ -145,7 +145,7 @@ public class XMLView : System.Windows.Forms.UserControl
 			tvXML.Nodes.Add(tNode);
             // Documents with up to 1999 child nodes are expanded fully. Larger ones open only the
             // root's first level.
-            if (iNodeCount < 2000)        {		        tvXML.Nodes[0].ExpandAll();		    }		    else       {		        tvXML.Nodes[0].Expand();           }			        tvXML.Nodes[0].EnsureVisible();		    EndUpdate();
+            if (iNodeCount < 2000)        {		        tvXML.Nodes[0].ExpandAll();		    }		    else       {		        tvXML.Nodes[0].Expand();           }			        tvXML.Nodes[0].EnsureVisible();
 		}
 		finally
 		{

@@ -79,8 +79,7 @@ namespace Tests
         public void ResponseTabShowsWebSocketMessagesAndScoresOctetStream()
         {
             HexResponseViewer oTab = new HexResponseViewer();
-            TabPage oPage = new TabPage();
-            oTab.AddToTab(oPage);
+            TabPage oPage = Host.Show(oTab, Host.Response("", "body"));
             oTab.AssignMessage(new WebSocketMessage(new byte[] { 0x81, 0x00, 0xFF }));
             Assert.Equal(new byte[] { 0x81, 0x00, 0xFF }, View(oPage).hexViewer.GetAllBytes());
             Assert.Equal(0, View(oPage).hexViewer.BodyOffset);

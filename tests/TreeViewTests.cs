@@ -60,8 +60,8 @@ namespace Tests
         public void JsonResponseTabDecodesGzipBsonAndWebSocketMessages()
         {
             JSONResponseViewer oTab = new JSONResponseViewer();
-            TabPage oPage = new TabPage();
-            oTab.AddToTab(oPage);
+            TabPage oPage = Host.Show(oTab, Host.Response("Content-Type: application/json\r\n", "{\"long\":1}" + new string(' ', 32000)));
+            Assert.Equal("JSON\n long=1\n", Tree(JSONTree(oPage)));
             oTab.headers = Parser.ParseResponse("HTTP/1.1 200 OK\r\nContent-Encoding: gzip\r\nContent-Type: application/json");
             oTab.body = Gzip("{\"zipped\":1}");
             Assert.Equal("JSON\n zipped=1\n", Tree(JSONTree(oPage)));
@@ -72,7 +72,6 @@ namespace Tests
             oTab.body = oBSON.ToArray();
             Assert.Equal("JSON\n n=bson\n l\n  1\n", Tree(JSONTree(oPage)));
 
-            oTab.Clear();
             oTab.AssignMessage(new WebSocketMessage(Gzip("{\"ws\":true}")));
             Assert.Equal("JSON\n ws=true\n", Tree(JSONTree(oPage)));
             // {"zlib":1} deflated in its zlib form.
