@@ -368,37 +368,37 @@ namespace Standard
       // META tags are looked for only when Content-Type contains "html" and there is a body.
       if (oRH.ExistsAndContains("Content-Type", "html") && !Fiddler.Utilities.IsNullOrEmpty(oSession.responseBodyBytes))
       {
-        string sContentTypeValue=string.Empty;
+        string sMetaContent=string.Empty;
         string sPageResponseString = oSession.GetResponseBodyAsString();
         // The captured value stops at the first double quote after content=.
         Regex oMetaExpires = new Regex(@"<meta\s.*http-equiv.*expires.*content\s*=\s*[""]?(?<theExpires>[^\""]*)", RegexOptions.IgnoreCase);
         Match mMetaMatch = oMetaExpires.Match(sPageResponseString);
         if (mMetaMatch.Success && null!= mMetaMatch.Groups["theExpires"])
         {
-          sContentTypeValue = mMetaMatch.Groups["theExpires"].Value;
+          sMetaContent = mMetaMatch.Groups["theExpires"].Value;
         }
-        if (!string.IsNullOrEmpty(sContentTypeValue))
+        if (!string.IsNullOrEmpty(sMetaContent))
         {
-          myControl.txtAnalysis.AppendText(string.Format("This response is HTML and contained a META HTTP-EQUIV Expires element: {0}\n\n", sContentTypeValue));
+          myControl.txtAnalysis.AppendText(string.Format("This response is HTML and contained a META HTTP-EQUIV Expires element: {0}\n\n", sMetaContent));
         }
 
-        sContentTypeValue = null;
+        sMetaContent = null;
         Regex oMetaPragma = new Regex(@"<meta\s.*http-equiv.*pragma.*content\s*=\s*[""]?(?<thePragma>[^\""]*)", RegexOptions.IgnoreCase);
         mMetaMatch = oMetaPragma.Match(sPageResponseString);
         if (mMetaMatch.Success && null!= mMetaMatch.Groups["thePragma"])
         {
-          sContentTypeValue = mMetaMatch.Groups["thePragma"].Value;
+          sMetaContent = mMetaMatch.Groups["thePragma"].Value;
         }
-        if (!string.IsNullOrEmpty(sContentTypeValue))
+        if (!string.IsNullOrEmpty(sMetaContent))
         {
           // Only an exact "no-cache", ignoring case and surrounding space, counts as supported.
-          if (string.Equals(sContentTypeValue.Trim(), "no-cache", StringComparison.OrdinalIgnoreCase))
+          if (string.Equals(sMetaContent.Trim(), "no-cache", StringComparison.OrdinalIgnoreCase))
           {
             myControl.txtAnalysis.AppendText("This response is HTML and contained a META HTTP-EQUIV Pragma directive: no-cache\n\n");
           }
           else
           {
-            myControl.txtAnalysis.AppendText(string.Format("This response is HTML and contained an unsupported META HTTP-EQUIV Pragma directive: {0}\n\n", sContentTypeValue));
+            myControl.txtAnalysis.AppendText(string.Format("This response is HTML and contained an unsupported META HTTP-EQUIV Pragma directive: {0}\n\n", sMetaContent));
           }
         }
       }
