@@ -110,19 +110,19 @@ namespace Standard
                     // own block, so a request with two Cookie headers shows two blocks.
                     if (String.Equals(oHeader.Name, "Cookie", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        string sData = oHeader.Value.ToString();
+                        string sData = oHeader.Value;
                         builder.AppendFormat("Request sent {0:N0} bytes of Cookie data:\n\n{1}\n", sData.Length, FormatCookie(sData));
                     }
                     else if (String.Equals(oHeader.Name, "Origin-Cookie", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        string sData = oHeader.Value.ToString();
+                        string sData = oHeader.Value;
                         // Origin-Cookie and Cookie2 values are shown raw and are not split by
                         // FormatCookie.
                         builder.AppendFormat("Request sent {0:N0} bytes of Origin-Cookie data:\n\n{1}\n", sData.Length, sData);
                     }
                     else if (String.Equals(oHeader.Name, "Cookie2", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        string sData = oHeader.Value.ToString();
+                        string sData = oHeader.Value;
                         builder.AppendFormat("Request sent {0:N0} bytes of Cookie2 data:\n\n{1}\n", sData.Length, sData);
                     }
                 }

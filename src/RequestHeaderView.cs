@@ -165,7 +165,7 @@ namespace Standard
                 myControl.m_headers = value;                
                 myControl.txtHeadline.Multiline = false;
                 // For example, this shows "GET /index.html HTTP/1.1".
-                myControl.txtHeadline.Text = string.Format("{0} {1} {2}", ((HTTPRequestHeaders)myControl.m_headers).HTTPMethod, ((HTTPRequestHeaders)myControl.m_headers).RequestPath, myControl.m_headers.HTTPVersion);
+                myControl.txtHeadline.Text = string.Format("{0} {1} {2}", value.HTTPMethod, value.RequestPath, value.HTTPVersion);
 
                 // We'll flag certain headers to group them together
                 TreeNode oCacheNode = new TreeNode("Cache", 0, 0);
@@ -179,8 +179,7 @@ namespace Standard
                 // Group nodes get no NodeFont and so use the tree font, which AddToTab makes bold.
                 // Header and cookie nodes use this regular font.
                 Font oRegularFont = new Font(myControl.tvHeaders.Font, FontStyle.Regular);
-                HTTPRequestHeaders oReqHeaders = myControl.m_headers as HTTPRequestHeaders;
-                foreach (HTTPHeaderItem iHeader in oReqHeaders)
+                foreach (HTTPHeaderItem iHeader in value)
                 {
                     // Wrapping the name in commas makes OICContains match whole names only. For
                     // example, ",te," matches the "te" entry but never sits inside

@@ -93,7 +93,7 @@ namespace Standard
                 myControl.lblTitle.Text = "Response Headers";
 
                 myControl.m_headers = value;
-                myControl.txtHeadline.Text = myControl.m_headers.HTTPVersion + " " + ((HTTPResponseHeaders)myControl.m_headers).HTTPResponseStatus;
+                myControl.txtHeadline.Text = value.HTTPVersion + " " + value.HTTPResponseStatus;
 
                 // Six group nodes, each using image index 0 for both normal and selected states.
                 var oCacheNode = new TreeNode("Cache", 0, 0);
@@ -107,12 +107,10 @@ namespace Standard
                 // Font for header nodes
                 Font oNodeFont = new Font(myControl.tvHeaders.Font, FontStyle.Regular);
 
-                HTTPResponseHeaders oHeaders = (myControl.m_headers as HTTPResponseHeaders);
-
                 TreeNode oChild;
                 string sLookup;
                 string sTextValue;
-                foreach (HTTPHeaderItem hhi in oHeaders)
+                foreach (HTTPHeaderItem hhi in value)
                 {
                     // Comma-wrapping makes the list checks match whole header names only, e.g.
                     // ,age, cannot match inside ,page,.
@@ -134,7 +132,7 @@ namespace Standard
                     {
                         oChild = oEntityNode.Nodes.Add(sTextValue);
                         // Content-Range is highlighted only on a 206 Partial Content response.
-                        if ((206 == oHeaders.HTTPResponseCode) && (hhi.Name.OICEquals("Content-Range")))
+                        if ((206 == value.HTTPResponseCode) && (hhi.Name.OICEquals("Content-Range")))
                         {
                             oChild.ForeColor = myControl.colorCriticalHeader;
                         }
@@ -147,7 +145,7 @@ namespace Standard
                         oChild = oTransportNode.Nodes.Add(sTextValue);
                         // Location is highlighted only when it accompanies a redirect status or a
                         // 201 Created.
-                        if ((Utilities.IsRedirectStatus(oHeaders.HTTPResponseCode) || (201 == oHeaders.HTTPResponseCode))
+                        if ((Utilities.IsRedirectStatus(value.HTTPResponseCode) || (201 == value.HTTPResponseCode))
                             && hhi.Name.OICEquals("Location"))
                         {
                             oChild.ForeColor = myControl.colorCriticalHeader;
@@ -161,11 +159,11 @@ namespace Standard
                         oChild = oAuthNode.Nodes.Add(sTextValue);
                         // A challenge header is highlighted only with its matching status:
                         // WWW-Authenticate with 401, Proxy-Authenticate with 407.
-                        if ((401 == oHeaders.HTTPResponseCode) && (hhi.Name.OICEquals("WWW-Authenticate")))
+                        if ((401 == value.HTTPResponseCode) && (hhi.Name.OICEquals("WWW-Authenticate")))
                         {
                             oChild.ForeColor = myControl.colorCriticalHeader;
                         }
-                        if ((407 == oHeaders.HTTPResponseCode) && (hhi.Name.OICEquals("Proxy-Authenticate")))
+                        if ((407 == value.HTTPResponseCode) && (hhi.Name.OICEquals("Proxy-Authenticate")))
                         {
                             oChild.ForeColor = myControl.colorCriticalHeader;
                         }
