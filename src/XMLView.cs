@@ -98,11 +98,8 @@ public class XMLView : System.Windows.Forms.UserControl
                 TreeNode newNode = new TreeNode();
                 CommonMethods.SetTreeNodeLimitedText(newNode, sNodeText);
 				inTreeNode.Nodes.Add(newNode);
-				// Index i finds newNode because each tree node has no children before this loop
-				// fills it.
-				TreeNode tNode = inTreeNode.Nodes[i];
 				iNodeCount++;
-                AddNode(xNode, tNode, ref iNodeCount);
+                AddNode(xNode, newNode, ref iNodeCount);
 			}
 		} 
 		else 
@@ -153,7 +150,6 @@ public class XMLView : System.Windows.Forms.UserControl
 		}
 	}
 
-	   #region Component Designer generated code
 	/// <summary> 
 	/// Clean up any resources being used.
 	/// </summary>
@@ -289,7 +285,6 @@ public class XMLView : System.Windows.Forms.UserControl
         this.ResumeLayout(false);
 
     }
-	#endregion
 	#endregion
 
 	private static void _CopyNodeText(TreeNode oTN)
